@@ -485,6 +485,7 @@ namespace RiseOfTheRoninCZ
             bool hasFonts = HasResource(assembly, "font_patch.bin.gz.enc") &&
                            HasResource(assembly, "repack_info.bin.enc");
             int totalSteps = hasFonts ? 5 : 3;
+            bool fontsInstalled = false;
 
             // Krok 1: dešifrování textových dat
             Log(string.Format("[1/{0}] Načítám a dešifruju textová data...", totalSteps), Color.White);
@@ -564,7 +565,7 @@ namespace RiseOfTheRoninCZ
 
                     // Krok 5: instalace fontů
                     Log(string.Format("[5/{0}] Instaluji české fonty...", totalSteps), Color.White);
-                    InstallFonts(fdataPath, fontPatchData, repackInfoData);
+                    fontsInstalled = InstallFonts(fdataPath, fontPatchData, repackInfoData);
                     progressBar.Value = 50;
                 }
             }
@@ -574,7 +575,7 @@ namespace RiseOfTheRoninCZ
             Log("=== INSTALACE DOKONČENA ===", Color.Lime);
             Log("", Color.White);
             Log("Český překlad byl úspěšně nainstalován!", Color.FromArgb(220, 200, 170));
-            if (hasFonts)
+            if (fontsInstalled)
                 Log("České fonty s diakritikou nainstalovány.", Color.FromArgb(220, 200, 170));
             Log("", Color.White);
             Log("⚠ Ve hře nastav jazyk na English.", Color.FromArgb(220, 160, 40));
@@ -584,9 +585,10 @@ namespace RiseOfTheRoninCZ
         /// Rebuilds the fdata file as original + zero padding + font data, then rewrites root.rdb
         /// so matching font entries point into the appended region. Both outputs are always built
         /// from the ".original" backups, so reinstalling neither stacks font data nor patches an
-        /// already patched index.
+        /// already patched index. Returns false when the fdata file is missing and the fonts are
+        /// skipped.
         /// </summary>
-        private void InstallFonts(string fdataDir, byte[] fontPatchData, byte[] repackInfoData)
+        private bool InstallFonts(string fdataDir, byte[] fontPatchData, byte[] repackInfoData)
         {
             string fdataFile = Path.Combine(fdataDir, FdataFileName);
             string fdataBackup = fdataFile + ".original";
@@ -596,7 +598,7 @@ namespace RiseOfTheRoninCZ
             if (!File.Exists(fdataFile))
             {
                 Log("  [VAROVÁNÍ] 0x877ca603.fdata nenalezen, fonty přeskočeny.", Color.Yellow);
-                return;
+                return false;
             }
 
             // repack_info layout: an int32 count, then count records of 12 bytes (fileId, offset
@@ -779,6 +781,7 @@ namespace RiseOfTheRoninCZ
                 File.WriteAllBytes(rdbFile, newRdb.ToArray());
                 Log(string.Format("  {0} fontů aktualizováno v RDB", patched), Color.FromArgb(200, 50, 50));
             }
+            return true;
         }
 
         // ODINSTALACE
