@@ -359,9 +359,9 @@ namespace RiseOfTheRoninCZ
         /// </summary>
         private string GetTargetPath(string gamePath)
         {
-            foreach (string src in PossibleTargetPaths)
+            foreach (string candidate in PossibleTargetPaths)
             {
-                string full = Path.Combine(gamePath, src);
+                string full = Path.Combine(gamePath, candidate);
                 if (Directory.Exists(full)) return full;
             }
             return Path.Combine(gamePath, PossibleTargetPaths[0]);
@@ -369,9 +369,9 @@ namespace RiseOfTheRoninCZ
 
         private string GetFdataPath(string gamePath)
         {
-            foreach (string src in PossibleFdataPaths)
+            foreach (string candidate in PossibleFdataPaths)
             {
-                string full = Path.Combine(gamePath, src);
+                string full = Path.Combine(gamePath, candidate);
                 if (Directory.Exists(full)) return full;
             }
             return Path.Combine(gamePath, PossibleFdataPaths[0]);
@@ -383,8 +383,8 @@ namespace RiseOfTheRoninCZ
         /// </summary>
         private bool ValidateGamePath(string gamePath)
         {
-            foreach (string src in PossibleTargetPaths)
-                if (Directory.Exists(Path.Combine(gamePath, src))) return true;
+            foreach (string candidate in PossibleTargetPaths)
+                if (Directory.Exists(Path.Combine(gamePath, candidate))) return true;
             return false;
         }
 
@@ -608,9 +608,9 @@ namespace RiseOfTheRoninCZ
             for (int i = 0; i < fontCount; i++)
             {
                 uint fileId = BitConverter.ToUInt32(repackInfoData, 4 + i * 12);
-                uint rdbId = BitConverter.ToUInt32(repackInfoData, 4 + i * 12 + 4);
+                uint relativeOffset = BitConverter.ToUInt32(repackInfoData, 4 + i * 12 + 4);
                 uint flag = BitConverter.ToUInt32(repackInfoData, 4 + i * 12 + 8);
-                fontEntries[i] = new uint[] { fileId, rdbId, flag };
+                fontEntries[i] = new uint[] { fileId, relativeOffset, flag };
             }
             Log(string.Format("  Fontů k instalaci: {0}", fontCount), Color.Gray);
 
@@ -868,18 +868,18 @@ namespace RiseOfTheRoninCZ
 
                 if (hasFdataBackup)
                 {
-                    string fdataOrig = Path.Combine(fdataPath, FdataFileName);
-                    string fdataBak = fdataOrig + ".original";
+                    string fdataFile = Path.Combine(fdataPath, FdataFileName);
+                    string fdataBackup = fdataFile + ".original";
                     Log("  Obnovuji 0x877ca603.fdata (může trvat)...", Color.Gray);
                     Application.DoEvents();
-                    File.Copy(fdataBak, fdataOrig, true);
+                    File.Copy(fdataBackup, fdataFile, true);
                     Log("  0x877ca603.fdata obnoven", Color.Gray);
                 }
                 if (hasRdbBackup)
                 {
-                    string rdbOrig = Path.Combine(fdataPath, RdbFileName);
-                    string rdbBak = rdbOrig + ".original";
-                    File.Copy(rdbBak, rdbOrig, true);
+                    string rdbFile = Path.Combine(fdataPath, RdbFileName);
+                    string rdbBackup = rdbFile + ".original";
+                    File.Copy(rdbBackup, rdbFile, true);
                     Log("  root.rdb obnoven", Color.Gray);
                 }
                 progressBar.Value = step * 10;
