@@ -746,15 +746,15 @@ namespace RiseOfTheRoninCZ
                             bw.Write(blockSizeNew);
                             bw.Write((ulong)13);
                             bw.Write(uncompSize);
-                            bw.Write((uint)idx);
-                            bw.Write((uint)fileId);
+                            bw.Write(idx);
+                            bw.Write(fileId);
                             bw.Write(TKID_G1N);
                             bw.Write((uint)0x20000);
                             if (extData.Length > 0)
                                 bw.Write(extData);
                             bw.Write((ushort)0x0401);
                             bw.Write((uint)newOffset);
-                            bw.Write((uint)newFlag);
+                            bw.Write(newFlag);
                             bw.Write((ushort)ORIG_RDX_INDEX);
                             bw.Write((byte)0x00);
 
