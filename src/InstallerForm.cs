@@ -280,7 +280,7 @@ namespace RiseOfTheRoninCZ
             {
                 foreach (string folder in folders)
                 {
-                    string testPath = drive + @":\" + folder + @"\steamapps\common\Ronin";
+                    string testPath = drive + @":\" + folder + @"\steamapps\common\" + SteamFolderName;
                     if (ValidateGamePath(testPath))
                     {
                         txtGamePath.Text = testPath;
